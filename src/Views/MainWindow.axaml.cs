@@ -12,6 +12,7 @@ using Avalonia.ReactiveUI;
 using Avalonia.VisualTree;
 using Gml.Launcher.ViewModels;
 using ReactiveUI;
+using Splat;
 
 namespace Gml.Launcher.Views;
 

@@ -5,6 +5,7 @@ using Avalonia.Controls.Documents;
 using Avalonia.Controls.Shapes;
 using Avalonia.Data;
 using Avalonia.Data.Converters;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
@@ -14,6 +15,7 @@ using Avalonia.ReactiveUI;
 using Gml.Launcher.Core.Converters;
 using Gml.Launcher.ViewModels.Pages;
 using Gml.Launcher.Views.Components;
+using Path = Avalonia.Controls.Shapes.Path;
 
 namespace Gml.Launcher.Views.Pages;
 
