@@ -1,0 +1,106 @@
+// Stand-in for the Gml.Client backend client library, which can't be had here: the backend's data shapes.
+namespace Gml.Dto.Messages
+{
+    public class ResponseMessage
+    {
+        public string Status { get; set; } = "";
+        public int StatusCode { get; set; }
+        public string Message { get; set; } = "";
+        public List<string> Errors { get; set; } = new();
+    }
+
+    public class ResponseMessage<T> : ResponseMessage
+    {
+        public T? Data { get; set; }
+    }
+}
+
+namespace Gml.Dto.Servers
+{
+    public class ServerReadDto
+    {
+        public string Name { get; set; } = "";
+        public string Address { get; set; } = "";
+        public int Port { get; set; }
+        public bool IsOnline { get; set; }
+        public int? Online { get; set; }
+        public int? MaxOnline { get; set; }
+    }
+}
+
+namespace Gml.Dto.Mods
+{
+    public class ModReadDto
+    {
+        public string Name { get; set; } = "";
+    }
+
+    public class ModsDetailsInfoDto
+    {
+        public string Key { get; set; } = "";
+        public string Title { get; set; } = "";
+        public string Description { get; set; } = "";
+    }
+}
+
+namespace Gml.Dto.Profile
+{
+    using Gml.Dto.Servers;
+
+    public class ProfileReadDto
+    {
+        public string Name { get; set; } = "";
+        public string Description { get; set; } = "";
+        public string GameVersion { get; set; } = "";
+        public string Background { get; set; } = "";
+        public List<ServerReadDto> Servers { get; set; } = new();
+    }
+
+    public class ProfileFileReadDto
+    {
+        public string Name { get; set; } = "";
+        public string Directory { get; set; } = "";
+        public string Hash { get; set; } = "";
+        public long Size { get; set; }
+    }
+
+    public class ProfileReadInfoDto
+    {
+        public string ProfileName { get; set; } = "";
+        public string GameVersion { get; set; } = "";
+        public string JavaPath { get; set; } = "";
+        public string MainClass { get; set; } = "";
+        public List<string> JvmArguments { get; set; } = new();
+        public List<string> GameArguments { get; set; } = new();
+        public List<ProfileFileReadDto> Files { get; set; } = new();
+    }
+}
+
+namespace Gml.Dto.User
+{
+    public class UserAuthReadDto
+    {
+        public string Name { get; set; } = "";
+        public string Uuid { get; set; } = "";
+        public string AccessToken { get; set; } = "";
+    }
+
+    public class BanInfoReadDto
+    {
+        public string Reason { get; set; } = "";
+        public DateTime? Until { get; set; }
+    }
+}
+
+namespace Gml.Dto.Launcher
+{
+    public class LauncherVersionReadDto
+    {
+        public string Version { get; set; } = "";
+        public string Os { get; set; } = "";
+        public string Architecture { get; set; } = "";
+        public string FileName { get; set; } = "";
+        public string Hash { get; set; } = "";
+        public long Size { get; set; }
+    }
+}
