@@ -47,13 +47,26 @@ namespace Gml.Dto.Profile
 {
     using Gml.Dto.Servers;
 
-    public class ProfileReadDto
+    // Tells a change of Servers, which the launcher fills in after the profiles are shown.
+    public class ProfileReadDto : System.ComponentModel.INotifyPropertyChanged
     {
+        private List<ServerReadDto> _servers = new();
+
         public string Name { get; set; } = "";
         public string Description { get; set; } = "";
         public string GameVersion { get; set; } = "";
         public string Background { get; set; } = "";
-        public List<ServerReadDto> Servers { get; set; } = new();
+        public event System.ComponentModel.PropertyChangedEventHandler? PropertyChanged;
+
+        public List<ServerReadDto> Servers
+        {
+            get => _servers;
+            set
+            {
+                _servers = value;
+                PropertyChanged?.Invoke(this, new(nameof(Servers)));
+            }
+        }
     }
 
     public class ProfileFileReadDto

@@ -16,6 +16,12 @@ public class UiText : MarkupExtension
 
     private readonly string _text;
 
+    static UiText()
+    {
+        // Resource names are case-insensitive, so a text and its capitals share one entry.
+        Strings.ResourceManager.IgnoreCase = true;
+    }
+
     public UiText(string text)
     {
         _text = text;

@@ -46,10 +46,10 @@ public static class LegacyLauncherBridge
     public static Mutex? AcquireInstance(string executablePath)
     {
         // A hash of the full path gives a name that is valid on every system; the path is compared
-        // case-insensitively, as Windows treats it.
+        // case-insensitively, as Windows treats it. Global makes it one for every session.
         var hash = Convert.ToHexString(SHA256.HashData(
             Encoding.UTF8.GetBytes(Path.GetFullPath(executablePath).ToLowerInvariant())));
-        var mutex = new Mutex(false, "ElraRel-" + hash);
+        var mutex = new Mutex(false, @"Global\ElraRel-" + hash);
         try
         {
             if (mutex.WaitOne(0))

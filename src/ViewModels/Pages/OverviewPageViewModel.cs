@@ -152,9 +152,6 @@ public class OverviewPageViewModel : PageViewModelBase, IModalInfoVM
                     profile.Servers = servers;
                 }
             }
-
-            // The profile objects stay the same, so the page is told that the selection's servers changed.
-            ListViewModel.RaisePropertyChanged(nameof(ListViewModel.SelectedProfile));
         }
         catch (Exception exception)
         {
