@@ -108,7 +108,7 @@ public class OverviewPageViewModel : PageViewModelBase, IModalInfoVM
 
             ListViewModel.SelectedProfile = ListViewModel.Profiles.FirstOrDefault();
             // Each later selection asks for the servers' state again.
-            ListViewModel.ProfileChanged.Skip(1).Subscribe(_ => RefreshServersAsync());
+            ListViewModel.ProfileChanged.Skip(1).Subscribe(async _ => await RefreshServersAsync());
             await RefreshServersAsync();
         }
         catch (Exception exception) when (HandleAccessError(exception))
