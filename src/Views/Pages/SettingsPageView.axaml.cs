@@ -11,6 +11,7 @@ using Avalonia.Platform.Storage;
 using Avalonia.ReactiveUI;
 using Avalonia.VisualTree;
 using Gml.Launcher.Core.Converters;
+using Gml.Launcher.ViewModels;
 using Gml.Launcher.ViewModels.Pages;
 using GamerVII.Notification.Avalonia;
 using ReactiveUI;
@@ -101,18 +102,7 @@ public partial class SettingsPageView : ReactiveUserControl<SettingsPageViewMode
                 Directory.CreateDirectory(ViewModel!.InstallationFolder ?? throw new DirectoryNotFoundException());
             }
             // On other platforms nothing is opened and no error is shown.
-            if (OperatingSystem.IsWindows())
-            {
-                Process.Start("explorer.exe", ViewModel!.InstallationFolder);
-            }
-            else if (OperatingSystem.IsMacOS())
-            {
-                Process.Start("open", ViewModel!.InstallationFolder);
-            }
-            else if (OperatingSystem.IsLinux())
-            {
-                Process.Start("xdg-open", ViewModel!.InstallationFolder);
-            }
+            PageViewModelBase.Open(ViewModel!.InstallationFolder);
         }
         catch (Exception ex)
         {
