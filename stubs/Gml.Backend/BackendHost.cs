@@ -22,6 +22,7 @@ public static class BackendHost
         var app = builder.Build();
         foreach (var url in urls) app.Urls.Add(url);
         var data = new BackendData(dataDirectory);
+        bool Offered(string os, string arch) => Systems.Contains(os) && Architectures.Contains(arch) && data.LauncherFile is not null;
 
         app.MapPost("/api/v1/users/signin", (SignInRequest request) =>
         {
@@ -49,7 +50,7 @@ public static class BackendHost
         app.MapGet("/api/posts", () => Results.Text(data.Posts, "application/json"));
 
         app.MapGet("/api/v1/launcher/{os}/{arch}", (string os, string arch) =>
-            !Systems.Contains(os) || !Architectures.Contains(arch) || data.LauncherFile is null
+            !Offered(os, arch)
                 ? NotFound("Нет версии лаунчера для этой системы")
                 : Answer(new LauncherVersionReadDto
                 {
@@ -58,7 +59,7 @@ public static class BackendHost
                 }));
 
         app.MapGet("/api/v1/launcher/{os}/{arch}/download", (string os, string arch) =>
-            !Systems.Contains(os) || !Architectures.Contains(arch) || data.LauncherFile is null
+            !Offered(os, arch)
                 ? NotFound("Нет версии лаунчера для этой системы")
                 : Results.File(data.LauncherFile, "application/octet-stream", Path.GetFileName(data.LauncherFile)));
 
