@@ -22,7 +22,7 @@ public abstract class PageViewModelBase : ReactiveObject, IRoutableViewModel
     public IScreen HostScreen => MainViewModel;
 
     /// <summary>
-    /// Opens a URL or folder with the system's opener; the settings page opens the game folder with it too.
+    /// Opens a URL or folder with the system's opener, the way the settings page opens the game folder.
     /// </summary>
     public static void Open(string? target)
     {

@@ -11,7 +11,6 @@ using Avalonia.Platform.Storage;
 using Avalonia.ReactiveUI;
 using Avalonia.VisualTree;
 using Gml.Launcher.Core.Converters;
-using Gml.Launcher.ViewModels;
 using Gml.Launcher.ViewModels.Pages;
 using GamerVII.Notification.Avalonia;
 using ReactiveUI;
@@ -102,7 +101,18 @@ public partial class SettingsPageView : ReactiveUserControl<SettingsPageViewMode
                 Directory.CreateDirectory(ViewModel!.InstallationFolder ?? throw new DirectoryNotFoundException());
             }
             // On other platforms nothing is opened and no error is shown.
-            PageViewModelBase.Open(ViewModel!.InstallationFolder);
+            if (OperatingSystem.IsWindows())
+            {
+                Process.Start("explorer.exe", ViewModel!.InstallationFolder);
+            }
+            else if (OperatingSystem.IsMacOS())
+            {
+                Process.Start("open", ViewModel!.InstallationFolder);
+            }
+            else if (OperatingSystem.IsLinux())
+            {
+                Process.Start("xdg-open", ViewModel!.InstallationFolder);
+            }
         }
         catch (Exception ex)
         {
