@@ -1,9 +1,12 @@
 using System.Globalization;
+using System.Net;
 using System.Reactive.Linq;
 using Avalonia.Headless.XUnit;
 using Gml.Dto.Mods;
 using Gml.Launcher.Core.Converters;
+using Gml.Launcher.Core.Services;
 using Gml.Launcher.ViewModels.Pages;
+using Splat;
 
 namespace Gml.Launcher.Tests;
 
@@ -48,6 +51,24 @@ public class ModsTests
 
         await again.GoBackCommand.Execute();
         Assert.True((await OpenAsync(env, "Classic")).IsEmpty);
+    }
+
+    [AvaloniaFact]
+    public async Task AFailedReadIsReportedNotShownAsNoMods()
+    {
+        using var env = await Env.StartAsync("player:player123");
+        Locator.CurrentMutable.RegisterConstant<ILocalizationService>(new ResourceLocalizationService());
+        try
+        {
+            env.Requests.Answer = HttpStatusCode.ServiceUnavailable;
+            var mods = await OpenAsync(env);
+            Assert.False(mods.IsEmpty);
+            Assert.Equal("Ошибка", Assert.Single(env.Main.Manager.Messages).Title);
+        }
+        finally
+        {
+            Locator.CurrentMutable.UnregisterCurrent(typeof(ILocalizationService));
+        }
     }
 
     [AvaloniaTheory]

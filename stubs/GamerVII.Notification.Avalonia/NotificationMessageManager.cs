@@ -8,8 +8,6 @@ namespace GamerVII.Notification.Avalonia;
 public interface INotificationMessageManager
 {
     ReadOnlyObservableCollection<NotificationMessage> Messages { get; }
-    event EventHandler<NotificationMessage>? MessageQueued;
-    event EventHandler<NotificationMessage>? MessageDismissed;
     NotificationMessageBuilder CreateMessage(bool showCloseButton, string accentColor, string title, string message);
     void Queue(NotificationMessage message);
     void Dismiss(NotificationMessage message);
@@ -22,8 +20,6 @@ public class NotificationMessageManager : INotificationMessageManager
     public NotificationMessageManager() => Messages = new(_messages);
 
     public ReadOnlyObservableCollection<NotificationMessage> Messages { get; }
-    public event EventHandler<NotificationMessage>? MessageQueued;
-    public event EventHandler<NotificationMessage>? MessageDismissed;
 
     public NotificationMessageBuilder CreateMessage(bool showCloseButton, string accentColor, string title,
         string message) =>
@@ -35,16 +31,11 @@ public class NotificationMessageManager : INotificationMessageManager
     public void Queue(NotificationMessage message) => OnUiThread(() =>
     {
         _messages.Add(message);
-        MessageQueued?.Invoke(this, message);
         if (message.DismissDelay is { } delay)
             DispatcherTimer.RunOnce(() => Dismiss(message), delay);
     });
 
-    public void Dismiss(NotificationMessage message) => OnUiThread(() =>
-    {
-        if (_messages.Remove(message))
-            MessageDismissed?.Invoke(this, message);
-    });
+    public void Dismiss(NotificationMessage message) => OnUiThread(() => _messages.Remove(message));
 
     private static void OnUiThread(Action action)
     {

@@ -46,8 +46,7 @@ public sealed class BackendData
                 {
                     Name = Path.GetFileName(path),
                     Directory = Path.GetRelativePath(root, path).Replace('\\', '/'),
-                    Hash = hash,
-                    Size = new FileInfo(path).Length
+                    Hash = hash
                 });
             }
             var background = Path.Combine(Directory, "backgrounds", profile.Background);

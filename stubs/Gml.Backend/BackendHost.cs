@@ -55,7 +55,7 @@ public static class BackendHost
                 : Answer(new LauncherVersionReadDto
                 {
                     Version = data.LauncherVersion, Os = os, Architecture = arch,
-                    FileName = Path.GetFileName(data.LauncherFile), Hash = data.LauncherHash, Size = new FileInfo(data.LauncherFile).Length
+                    FileName = Path.GetFileName(data.LauncherFile), Hash = data.LauncherHash
                 }));
 
         app.MapGet("/api/v1/launcher/{os}/{arch}/download", (string os, string arch) =>
@@ -82,7 +82,7 @@ public static class BackendHost
 
         signedIn.MapGet("/profiles/{name}/info", (string name) => WithProfile(data, name, profile => Answer(new ProfileReadInfoDto
         {
-            ProfileName = profile.Name, GameVersion = profile.GameVersion, JavaPath = profile.JavaPath, MainClass = profile.MainClass,
+            GameVersion = profile.GameVersion, JavaPath = profile.JavaPath, MainClass = profile.MainClass,
             JvmArguments = profile.JvmArguments, GameArguments = profile.GameArguments, Files = profile.Files
         })));
 
@@ -114,5 +114,5 @@ public static class BackendHost
     private static IResult NotFound(string message) => Answer<object>(null, 404, "NotFound", message);
 
     private static IResult Answer<T>(T? data, int code = 200, string status = "Success", string message = "Успешно") =>
-        Results.Json(new ResponseMessage<T> { Status = status, StatusCode = code, Message = message, Data = data }, statusCode: code);
+        Results.Json(new ResponseMessage<T> { Status = status, Message = message, Data = data }, statusCode: code);
 }

@@ -4,9 +4,7 @@ namespace Gml.Dto.Messages
     public class ResponseMessage
     {
         public string Status { get; set; } = "";
-        public int StatusCode { get; set; }
         public string Message { get; set; } = "";
-        public List<string> Errors { get; set; } = new();
     }
 
     public class ResponseMessage<T> : ResponseMessage
@@ -19,12 +17,8 @@ namespace Gml.Dto.Servers
 {
     public class ServerReadDto
     {
-        public string Name { get; set; } = "";
-        public string Address { get; set; } = "";
-        public int Port { get; set; }
         public bool IsOnline { get; set; }
         public int? Online { get; set; }
-        public int? MaxOnline { get; set; }
     }
 }
 
@@ -74,12 +68,10 @@ namespace Gml.Dto.Profile
         public string Name { get; set; } = "";
         public string Directory { get; set; } = "";
         public string Hash { get; set; } = "";
-        public long Size { get; set; }
     }
 
     public class ProfileReadInfoDto
     {
-        public string ProfileName { get; set; } = "";
         public string GameVersion { get; set; } = "";
         public string JavaPath { get; set; } = "";
         public string MainClass { get; set; } = "";
@@ -114,6 +106,5 @@ namespace Gml.Dto.Launcher
         public string Architecture { get; set; } = "";
         public string FileName { get; set; } = "";
         public string Hash { get; set; } = "";
-        public long Size { get; set; }
     }
 }

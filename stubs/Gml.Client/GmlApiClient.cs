@@ -35,12 +35,9 @@ public sealed class GmlApiClient : IDisposable
 
     public GmlApiClient(string host, HttpMessageHandler? handler = null)
     {
-        Host = host.TrimEnd('/');
         _http = handler is null ? new HttpClient() : new HttpClient(handler);
-        _http.BaseAddress = new Uri(Host + "/");
+        _http.BaseAddress = new Uri(host.TrimEnd('/') + "/");
     }
-
-    public string Host { get; }
 
     public async Task<AuthResult> SignInAsync(string login, string password, string? twoFactorCode, CancellationToken ct = default)
     {

@@ -5,6 +5,7 @@ using Gml.Dto.Profile;
 using Gml.Dto.User;
 using Gml.Launcher.Core.Services;
 using ReactiveUI;
+using Splat;
 
 namespace Gml.Launcher.ViewModels.Pages;
 
@@ -83,6 +84,10 @@ public class ModsPageViewModel : PageViewModelBase
         catch (Exception exception)
         {
             Console.WriteLine("Optional mods could not be read: " + exception.Message);
+            MainViewModel.Manager.CreateMessage(true, "#D03E3E",
+                    Locator.Current.GetService<ILocalizationService>()!.GetString("Error"), exception.Message)
+                .Dismiss().WithDelay(TimeSpan.FromSeconds(3d)).Queue();
+            return;
         }
 
         ShowMods();

@@ -35,7 +35,7 @@ public class OverviewPageViewModel : PageViewModelBase, IModalInfoVM
         User = user;
         OpenCommand = ReactiveCommand.Create<string?>(Open);
         GoToUrlCommand = ReactiveCommand.Create<string?>(Open);
-        GoProfileCommand = ReactiveCommand.Create(() => Open("https://elrarel.ru/profile"));
+        GoProfileCommand = ReactiveCommand.Create(() => Open("https://site.example/profile"));
         LogoutCommand = ReactiveCommand.CreateFromTask(LogoutAsync);
         GoModsCommand = ReactiveCommand.Create(() =>
             MainViewModel.Navigate(new ModsPageViewModel(MainViewModel, ListViewModel.SelectedProfile!, User)),
@@ -111,12 +111,12 @@ public class OverviewPageViewModel : PageViewModelBase, IModalInfoVM
             ListViewModel.ProfileChanged.Skip(1).Subscribe(async _ => await RefreshServersAsync());
             await RefreshServersAsync();
         }
-        catch (Exception exception) when (HandleAccessError(exception))
-        {
-        }
         catch (Exception exception)
         {
-            ShowError(exception);
+            if (!HandleAccessError(exception))
+            {
+                ShowError(exception);
+            }
         }
 
         try
@@ -233,6 +233,7 @@ public class OverviewPageViewModel : PageViewModelBase, IModalInfoVM
             }
 
             Headline = UiText.Translate("Загрузка файлов");
+            ProgressValue = 0;
             HasProgress = true;
             for (var index = 0; index < missing.Count; index++)
             {
@@ -251,12 +252,12 @@ public class OverviewPageViewModel : PageViewModelBase, IModalInfoVM
             JavaGraphicsPreference.Configure(start.FileName, gameFolder, settings.PreferDiscreteGpu);
             await RunGameAsync(start, gameFolder);
         }
-        catch (Exception exception) when (HandleAccessError(exception))
-        {
-        }
         catch (Exception exception)
         {
-            ShowError(exception);
+            if (!HandleAccessError(exception))
+            {
+                ShowError(exception);
+            }
         }
         finally
         {

@@ -18,7 +18,6 @@ public class ServerListComponent : UserControl
     {
         Content = new ListBox
         {
-            Name = "ProfilesList",
             Background = Brushes.Transparent,
             [!ItemsControl.ItemsSourceProperty] = new Binding("Profiles"),
             [!SelectingItemsControl.SelectedItemProperty] = new Binding("SelectedProfile") { Mode = BindingMode.TwoWay },
