@@ -33,15 +33,15 @@ public abstract class PageViewModelBase : ReactiveObject, IRoutableViewModel
 
         if (OperatingSystem.IsWindows())
         {
-            Process.Start("explorer.exe", target);
+            Process.Start("explorer.exe", target)?.Dispose();
         }
         else if (OperatingSystem.IsMacOS())
         {
-            Process.Start("open", target);
+            Process.Start("open", target)?.Dispose();
         }
         else if (OperatingSystem.IsLinux())
         {
-            Process.Start("xdg-open", target);
+            Process.Start("xdg-open", target)?.Dispose();
         }
     }
 

@@ -103,15 +103,15 @@ public partial class SettingsPageView : ReactiveUserControl<SettingsPageViewMode
             // On other platforms nothing is opened and no error is shown.
             if (OperatingSystem.IsWindows())
             {
-                Process.Start("explorer.exe", ViewModel!.InstallationFolder);
+                Process.Start("explorer.exe", ViewModel!.InstallationFolder)?.Dispose();
             }
             else if (OperatingSystem.IsMacOS())
             {
-                Process.Start("open", ViewModel!.InstallationFolder);
+                Process.Start("open", ViewModel!.InstallationFolder)?.Dispose();
             }
             else if (OperatingSystem.IsLinux())
             {
-                Process.Start("xdg-open", ViewModel!.InstallationFolder);
+                Process.Start("xdg-open", ViewModel!.InstallationFolder)?.Dispose();
             }
         }
         catch (Exception ex)
