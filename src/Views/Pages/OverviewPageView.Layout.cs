@@ -4,7 +4,6 @@ using Avalonia.Controls;
 using Avalonia.Controls.Documents;
 using Avalonia.Controls.Shapes;
 using Avalonia.Data;
-using Avalonia.Data.Converters;
 using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
@@ -25,9 +24,9 @@ namespace Gml.Launcher.Views.Pages;
 public partial class OverviewPageView : ReactiveUserControl<OverviewPageViewModel>
 {
     /// <summary>
-    /// Markup-extension style helpers (UiText, the converters) are called from code here, so they
-    /// need an IServiceProvider; this one answers null for every service, so any extension that
-    /// depends on a service from the XAML parser gets nothing.
+    /// The UiText markup extension is called from code here, so it needs an IServiceProvider; this
+    /// one answers null for every service, so any extension that depends on a service from the
+    /// XAML parser gets nothing.
     /// </summary>
     private static readonly IServiceProvider EmptyServices = new EmptyServiceProvider();
 
@@ -394,7 +393,7 @@ public partial class OverviewPageView : ReactiveUserControl<OverviewPageViewMode
                                         CornerRadius = new CornerRadius(4),
                                         [!Border.BackgroundProperty] = new Binding("ListViewModel.SelectedProfile.Servers")
                                         {
-                                            Converter = (IValueConverter)new ServerAvailabilityConverter().ProvideValue(EmptyServices),
+                                            Converter = new ServerAvailabilityConverter(),
                                             ConverterParameter = "color"
                                         },
                                         VerticalAlignment = VerticalAlignment.Center
@@ -406,7 +405,7 @@ public partial class OverviewPageView : ReactiveUserControl<OverviewPageViewMode
                                         Foreground = Solid(0xFFC5CDCC),
                                         [!TextBlock.TextProperty] = new Binding("ListViewModel.SelectedProfile.Servers")
                                         {
-                                            Converter = (IValueConverter)new ServerAvailabilityConverter().ProvideValue(EmptyServices)
+                                            Converter = new ServerAvailabilityConverter()
                                         }
                                     })
                                 }
@@ -437,7 +436,7 @@ public partial class OverviewPageView : ReactiveUserControl<OverviewPageViewMode
                                             FontWeight = FontWeight.ExtraBold,
                                             [!TextBlock.TextProperty] = new Binding("ListViewModel.SelectedProfile.Servers")
                                             {
-                                                Converter = (IValueConverter)new SumServersOnlineConverter().ProvideValue(EmptyServices)
+                                                Converter = new SumServersOnlineConverter()
                                             }
                                         }
                                     }
