@@ -20,10 +20,9 @@ public class ModsNameConverter : MarkupExtension, IMultiValueConverter
     {
         if (values.FirstOrDefault() is ExternalModReadDto mod && values.LastOrDefault() is ModsPageViewModel viewModel)
         {
-            string fileName = mod.FileName;
             // A detail entry is used only when its title has visible text. Otherwise the name
             // comes from the mod's own name.
-            if(viewModel.OptionalModsDetails.TryGetValue(fileName, out var optionalModDetail) && 
+            if(viewModel.OptionalModsDetails.TryGetValue(mod.FileName, out var optionalModDetail) && 
                !string.IsNullOrWhiteSpace(optionalModDetail.Title))
             {
                 return RemoveCategoryFromBrackets(optionalModDetail.Title);
@@ -45,8 +44,7 @@ public class ModsNameConverter : MarkupExtension, IMultiValueConverter
             int closingBracketIndex = name.IndexOf(')');
             if (closingBracketIndex > 1 && closingBracketIndex < name.Length)
             {
-                string result = name.Substring(closingBracketIndex + 1).Trim();
-                return result;
+                return name.Substring(closingBracketIndex + 1).Trim();
             }
         }
         return name;
