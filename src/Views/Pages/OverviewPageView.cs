@@ -103,12 +103,12 @@ public partial class OverviewPageView : ReactiveUserControl<OverviewPageViewMode
 
     private void CancelWorldAnimation()
     {
-        CancellationTokenSource? token;
+        CancellationTokenSource? animation;
         lock (_animationSync)
         {
-            token = _worldAnimation;
+            animation = _worldAnimation;
             _worldAnimation = null;
-            token?.Cancel();
+            animation?.Cancel();
         }
     }
 
