@@ -20,12 +20,12 @@ namespace Gml.Launcher.Views.SplashScreen
         /// </summary>
         public MainWindow GetMainWindow()
         {
-            var mw = new MainWindow();
+            var mainWindow = new MainWindow();
 
             // The view model is built with three null arguments here.
-            mw.DataContext = new MainWindowViewModel(null, null, null);
+            mainWindow.DataContext = new MainWindowViewModel(null, null, null);
 
-            return mw;
+            return mainWindow;
         }
 
         private void CloseWindow(object sender, RoutedEventArgs e) => Close();
