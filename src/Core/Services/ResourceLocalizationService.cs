@@ -1,5 +1,4 @@
 using Gml.Launcher.Assets.Resources;
-using ResourceManager = Gml.Launcher.Assets.Resources.Resources;
 
 namespace Gml.Launcher.Core.Services;
 
@@ -19,6 +18,6 @@ public class ResourceLocalizationService : ILocalizationService
 
     private static string? TryGetLocalizedString(string key)
     {
-        return ResourceManager.ResourceManager.GetString(key, ResourceManager.Culture);
+        return Resources.ResourceManager.GetString(key, Resources.Culture);
     }
 }
