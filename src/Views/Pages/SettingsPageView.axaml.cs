@@ -28,11 +28,6 @@ public partial class SettingsPageView : ReactiveUserControl<SettingsPageViewMode
         InitializeComponent();
     }
 
-    private void OnTextInput(object? sender, AvaloniaPropertyChangedEventArgs e)
-    {
-
-    }
-
     /// <summary>
     /// Wired to TextChanged of the width and height boxes; strips every non-digit, so pasted text
     /// like "1920px" becomes "1920" and an empty or null text becomes an empty string.
