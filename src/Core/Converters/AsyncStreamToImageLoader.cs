@@ -230,7 +230,7 @@ public class AsyncStreamToImageLoader
         // Kept at least one pixel wide for extreme aspect ratios.
         var width = Math.Max(1, (int)(info.Width * scale));
         // Bitmap.DecodeToWidth computes the height itself and keeps the aspect ratio.
-        return Bitmap.DecodeToWidth(stream, width, Avalonia.Media.Imaging.BitmapInterpolationMode.HighQuality);
+        return Bitmap.DecodeToWidth(stream, width, BitmapInterpolationMode.HighQuality);
     }
 
     private const int MaxWidth = 1920;

@@ -13,7 +13,7 @@ public sealed class ServerAvailabilityConverter : MarkupExtension, IValueConvert
     public object? Convert(object? value, Type targetType, object? parameter, CultureInfo culture)
     {
         // A null value, or one that is not a server sequence, counts as no servers.
-        var servers = (value as System.Collections.Generic.IEnumerable<ServerReadDto>)?.ToArray();
+        var servers = (value as IEnumerable<ServerReadDto>)?.ToArray();
         var hasServers = servers is { Length: > 0 };
         var anyOnline = hasServers && servers!.Any(server => server.IsOnline);
 
@@ -21,7 +21,7 @@ public sealed class ServerAvailabilityConverter : MarkupExtension, IValueConvert
         // green when any server is online, and red when all are offline.
         if (parameter?.ToString() == "color")
         {
-            return Avalonia.Media.Brush.Parse(!hasServers ? "#AEB6B8" : anyOnline ? "#52AC62" : "#AA0000");
+            return Brush.Parse(!hasServers ? "#AEB6B8" : anyOnline ? "#52AC62" : "#AA0000");
         }
 
         if (hasServers)
